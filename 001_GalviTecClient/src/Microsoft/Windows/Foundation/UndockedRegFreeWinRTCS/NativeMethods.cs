@@ -1,0 +1,14 @@
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
+{
+    internal static class NativeMethods
+    {
+        [DllImport(
+            "Microsoft.WindowsAppRuntime.dll",
+            EntryPoint = "WindowsAppRuntime_EnsureIsLoaded",
+            ExactSpelling = true,
+            CharSet = CharSet.Unicode)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
+}

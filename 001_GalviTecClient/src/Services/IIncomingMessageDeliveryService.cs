@@ -1,0 +1,8 @@
+namespace GalviTec.Client.Services;
+
+public interface IIncomingMessageDeliveryService
+{
+    void Start();
+
+    void Stop();
+}

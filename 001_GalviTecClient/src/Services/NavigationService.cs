@@ -1,0 +1,58 @@
+using GalviTec.Client.Views;
+
+namespace GalviTec.Client.Services;
+
+public sealed class NavigationService : INavigationService
+{
+    public async Task GoToLoginAsync()
+    {
+        // Without a Shell (first launch or after sign-out), route navigation is impossible, so the
+        // window root becomes a fresh navigation stack on the sign-in page.
+        if (Shell.Current is null)
+        {
+            Application.Current!.Windows[0].Page = new NavigationPage(new LoginPage());
+            return;
+        }
+
+        await Shell.Current.GoToAsync(nameof(LoginPage));
+    }
+
+    public async Task GoToRegisterAsync()
+    {
+        if (Shell.Current is null)
+        {
+            Application.Current!.Windows[0].Page = new NavigationPage(new RegisterPage());
+            return;
+        }
+
+        await Shell.Current.GoToAsync(nameof(RegisterPage));
+    }
+
+    public async Task GoToChatsAsync()
+    {
+        // The window root is always replaced with a new AppShell, discarding any sign-in or
+        // registration stack, before routing to the chats tab.
+        if (Application.Current?.Windows.Count > 0)
+        {
+            Application.Current.Windows[0].Page = new AppShell();
+        }
+
+        if (Shell.Current is not null)
+        {
+            await Shell.Current.GoToAsync($"//{nameof(ChatsPage)}");
+        }
+    }
+
+    /// <summary>
+    /// Returns a completed task when no Shell exists, so callers outside the Shell stay where they
+    /// are.
+    /// </summary>
+    public Task GoToUsersAsync() =>
+        Shell.Current?.GoToAsync($"//{nameof(UsersPage)}") ?? Task.CompletedTask;
+
+    public Task GoToAdminAsync() =>
+        Shell.Current?.GoToAsync($"//{nameof(AdminPage)}") ?? Task.CompletedTask;
+
+    public Task GoToProfileAsync() =>
+        Shell.Current?.GoToAsync($"//{nameof(ProfilePage)}") ?? Task.CompletedTask;
+}
