@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
 
 namespace GalviTec.Installer;
 
@@ -25,8 +26,9 @@ public sealed partial class PackageVerifier
     /// <summary>
     /// Returns the manifest only after three checks pass in order: manifest contents, exact signer
     /// certificate match, then the Windows trust verdict. Any failure throws InstallerException.
+    /// With requireInstallerVersion the package version must equal this installer's own version.
     /// </summary>
-    public PackageManifestInfo Verify(string packagePath, X509Certificate2 expectedCertificate, bool allowUntrustedRoot = false)
+    public PackageManifestInfo Verify(string packagePath, X509Certificate2 expectedCertificate, bool allowUntrustedRoot = false, bool requireInstallerVersion = false)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(packagePath);
         ArgumentNullException.ThrowIfNull(expectedCertificate);
@@ -36,7 +38,7 @@ public sealed partial class PackageVerifier
             throw new InstallerException("Установочный пакет GalviTec не найден.");
         }
 
-        var manifest = ReadAndValidateManifest(packagePath);
+        var manifest = ReadAndValidateManifest(packagePath, requireInstallerVersion);
         // Compares the signer's raw certificate bytes with the expected certificate, so a valid
         // signature from any other certificate is rejected before Windows is asked.
         VerifySignerCertificate(packagePath, expectedCertificate);
@@ -50,6 +52,41 @@ public sealed partial class PackageVerifier
         }
 
         return manifest;
+    }
+
+    internal static PackageManifestInfo ReadAndValidateManifest(string packagePath, bool requireInstallerVersion)
+    {
+        XElement? identity;
+        try
+        {
+            using var archive = ZipFile.OpenRead(packagePath);
+            using var stream = archive.GetEntry("AppxManifest.xml")?.Open()
+                ?? throw new InstallerException("В установочном пакете GalviTec нет манифеста.");
+            identity = XDocument.Load(stream).Root?.Elements().FirstOrDefault(element => element.Name.LocalName == "Identity");
+        }
+        catch (Exception exception) when (exception is InvalidDataException or System.Xml.XmlException or IOException)
+        {
+            throw new InstallerException("Манифест установочного пакета GalviTec не читается.");
+        }
+
+        var name = (string?)identity?.Attribute("Name");
+        var publisher = (string?)identity?.Attribute("Publisher");
+        var architecture = (string?)identity?.Attribute("ProcessorArchitecture");
+        if (!string.Equals(name, InstallerConstants.PackageName, StringComparison.Ordinal) ||
+            !string.Equals(publisher, InstallerConstants.Publisher, StringComparison.Ordinal) ||
+            !string.Equals(architecture, InstallerConstants.PackageArchitecture, StringComparison.OrdinalIgnoreCase) ||
+            !Version.TryParse((string?)identity?.Attribute("Version"), out var version) ||
+            version.Revision < 0)
+        {
+            throw new InstallerException("Установочный пакет не является пакетом GalviTec для x64.");
+        }
+
+        if (requireInstallerVersion && version != typeof(PackageVerifier).Assembly.GetName().Version)
+        {
+            throw new InstallerException("Версия установочного пакета GalviTec не совпадает с версией установщика.");
+        }
+
+        return new PackageManifestInfo(name!, publisher!, version, architecture!);
     }
 
     private static void VerifySignerCertificate(string packagePath, X509Certificate2 expectedCertificate)
