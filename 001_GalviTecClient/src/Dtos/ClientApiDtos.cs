@@ -27,6 +27,11 @@ public sealed record MessageResponse(
     MessageDeliveryStatus DeliveryStatus)
 {
     /// <summary>
+    /// The send time in the device's local time, for display.
+    /// </summary>
+    public DateTime SentAt => SentAtUtc.ToLocalTime();
+
+    /// <summary>
     /// Only Delivered and Read get their own label; every other status value, including any added
     /// to the enum later, falls back to the "sent" text.
     /// </summary>

@@ -2,15 +2,22 @@ using GalviTec.Client.Views;
 
 namespace GalviTec.Client.Services;
 
-public sealed class NavigationService : INavigationService
+public sealed class NavigationService : INavigationService, IStartupNavigationService
 {
+    private readonly IServiceProvider serviceProvider;
+
+    public NavigationService(IServiceProvider serviceProvider)
+    {
+        this.serviceProvider = serviceProvider;
+    }
+
     public async Task GoToLoginAsync()
     {
         // Without a Shell (first launch or after sign-out), route navigation is impossible, so the
         // window root becomes a fresh navigation stack on the sign-in page.
         if (Shell.Current is null)
         {
-            Application.Current!.Windows[0].Page = new NavigationPage(new LoginPage());
+            Application.Current!.Windows[0].Page = new NavigationPage(serviceProvider.GetRequiredService<LoginPage>());
             return;
         }
 
@@ -21,7 +28,7 @@ public sealed class NavigationService : INavigationService
     {
         if (Shell.Current is null)
         {
-            Application.Current!.Windows[0].Page = new NavigationPage(new RegisterPage());
+            Application.Current!.Windows[0].Page = new NavigationPage(serviceProvider.GetRequiredService<RegisterPage>());
             return;
         }
 
@@ -55,4 +62,26 @@ public sealed class NavigationService : INavigationService
 
     public Task GoToProfileAsync() =>
         Shell.Current?.GoToAsync($"//{nameof(ProfilePage)}") ?? Task.CompletedTask;
+
+    public Task GoToMainAsync() => GoToChatsAsync();
+
+    public Task GoToChatAsync(long chatId, string title) =>
+        Shell.Current?.GoToAsync($"{nameof(ChatPage)}?chatId={chatId}&title={Uri.EscapeDataString(title)}") ?? Task.CompletedTask;
+
+    /// <summary>
+    /// The required-update page replaces the whole window, so nothing else can be reached.
+    /// </summary>
+    public Task GoToRequiredUpdateAsync()
+    {
+        Application.Current!.Windows[0].Page = serviceProvider.GetRequiredService<UpdateRequiredPage>();
+        return Task.CompletedTask;
+    }
+
+    public Task ShowMessageAsync(string title, string message, string cancel) =>
+        CurrentPage.DisplayAlertAsync(title, message, cancel);
+
+    public Task<bool> ShowConfirmationAsync(string title, string message, string accept, string cancel) =>
+        CurrentPage.DisplayAlertAsync(title, message, accept, cancel);
+
+    private static Page CurrentPage => Application.Current!.Windows[0].Page!;
 }

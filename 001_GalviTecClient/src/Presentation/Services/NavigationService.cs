@@ -1,4 +1,5 @@
-using GalviTec.Client.Presentation.Views;
+using GalviTec.Client.Services;
+using GalviTec.Client.Views;
 
 namespace GalviTec.Client.Presentation.Services;
 

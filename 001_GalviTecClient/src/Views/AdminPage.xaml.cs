@@ -1,0 +1,9 @@
+namespace GalviTec.Client.Views;
+
+public partial class AdminPage : ContentPage
+{
+    public AdminPage()
+    {
+        InitializeComponent();
+    }
+}
