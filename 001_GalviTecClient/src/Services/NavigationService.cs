@@ -1,3 +1,4 @@
+using GalviTec.Client.ViewModels;
 using GalviTec.Client.Views;
 
 namespace GalviTec.Client.Services;
@@ -17,7 +18,7 @@ public sealed class NavigationService : INavigationService, IStartupNavigationSe
         // window root becomes a fresh navigation stack on the sign-in page.
         if (Shell.Current is null)
         {
-            Application.Current!.Windows[0].Page = new NavigationPage(serviceProvider.GetRequiredService<LoginPage>());
+            Application.Current!.Windows[0].Page = new NavigationPage(CreateLoginPage());
             return;
         }
 
@@ -82,6 +83,21 @@ public sealed class NavigationService : INavigationService, IStartupNavigationSe
 
     public Task<bool> ShowConfirmationAsync(string title, string message, string accept, string cancel) =>
         CurrentPage.DisplayAlertAsync(title, message, accept, cancel);
+
+    /// <summary>
+    /// A name just registered stays filled in on the sign-in page.
+    /// </summary>
+    private LoginPage CreateLoginPage()
+    {
+        var loginPage = serviceProvider.GetRequiredService<LoginPage>();
+        if (CurrentPage is NavigationPage { CurrentPage.BindingContext: RegisterViewModel registration } &&
+            loginPage.BindingContext is LoginViewModel login)
+        {
+            login.Username = registration.Username;
+        }
+
+        return loginPage;
+    }
 
     private static Page CurrentPage => Application.Current!.Windows[0].Page!;
 }
