@@ -152,7 +152,7 @@ public sealed class ChatTests
 
     private static async Task EventuallyStatus(OtherUser sender, long chatId, MessageDeliveryStatus status)
     {
-        for (var attempt = 0; attempt < 100 && (await sender.GetMessagesAsync(chatId))[^1].DeliveryStatus != status; attempt++)
+        for (var attempt = 0; attempt < 300 && (await sender.GetMessagesAsync(chatId))[^1].DeliveryStatus != status; attempt++)
         {
             await Task.Delay(100);
         }

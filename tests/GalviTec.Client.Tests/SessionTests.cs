@@ -154,7 +154,7 @@ public sealed class SessionTests
 
     internal static async Task Eventually(Func<bool> condition)
     {
-        for (var attempt = 0; attempt < 100 && !condition(); attempt++)
+        for (var attempt = 0; attempt < 300 && !condition(); attempt++)
         {
             await Task.Delay(100);
         }

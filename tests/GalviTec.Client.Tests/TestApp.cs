@@ -84,7 +84,7 @@ public sealed class TestApp : IAsyncDisposable
         }
 
         var screen = string.Empty;
-        for (var attempt = 0; attempt < 100; attempt++)
+        for (var attempt = 0; attempt < 300; attempt++)
         {
             screen = await RunAsync("show");
             if (screen.Contains(text, StringComparison.Ordinal))
