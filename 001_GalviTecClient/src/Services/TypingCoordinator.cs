@@ -89,15 +89,11 @@ public sealed class TypingCoordinator
             return;
         }
 
-        lock (gate)
+        // New input may have come in just as the delay ended.
+        if (!pauseToken.IsCancellationRequested)
         {
-            if (pauseToken.IsCancellationRequested)
-            {
-                return;
-            }
+            await StopAsync(chatId);
         }
-
-        await StopAsync(chatId);
     }
 
     private async Task SendAsync(long chatId, bool isTyping)
