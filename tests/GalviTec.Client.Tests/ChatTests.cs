@@ -41,7 +41,12 @@ public sealed class ChatTests
         await boris.SendAsync(fromBoris.Id, "third");
         await app.ExpectAsync("1. B | boris | third | 2");
 
-        await app.ExpectAsync("== boris", "pick ChatsCollection 1");
+        // Without the live connection, coming back to the front reloads the list.
+        await app.Host.InvokeAsync(() => app.Get<GalviTec.Client.Services.IRealtimeSessionService>().StopAsync().ContinueWith(_ => true));
+        await vera.SendAsync(fromVera.Id, "fourth");
+        await app.ExpectAsync("1. V | vera | fourth | 2", "background", "foreground");
+
+        await app.ExpectAsync("== vera", "pick ChatsCollection 1");
     }
 
     [Fact]

@@ -77,7 +77,6 @@ public sealed class SessionTests
         await using var app = await TestApp.StartAsync();
         await app.RegisterAsync("anna");
         await app.SignInAsync("anna");
-        await app.Host.InvokeAsync(() => app.Get<IRealtimeSessionService>().StopAsync().ContinueWith(_ => true));
 
         await app.StartClientAsync();
 

@@ -58,8 +58,12 @@ public sealed class TestApp : IAsyncDisposable
         return app;
     }
 
+    /// <summary>
+    /// Starts the app; an app started before is stopped first, as when the user restarts it.
+    /// </summary>
     public async Task StartClientAsync(Action<IServiceCollection>? configureServices = null)
     {
+        await StopClientAsync();
         Host = new ClientHost(Output);
         await Host.StartAsync(Storage, services =>
         {
@@ -120,15 +124,20 @@ public sealed class TestApp : IAsyncDisposable
     {
         await ExpectAsync("LoginButton");
         await ExpectAsync("ChatsCollection", $"type LoginUsernameEntry {username}", $"type LoginPasswordEntry {password}", "tap LoginButton");
+        await SessionTests.Eventually(() => Get<GalviTec.Client.Services.SignalRService>().IsConnected);
     }
 
-    public async ValueTask DisposeAsync()
+    private async Task StopClientAsync()
     {
         if (Host is not null)
         {
             await Host.InvokeAsync(() => Get<GalviTec.Client.Services.IRealtimeSessionService>().StopAsync().ContinueWith(_ => true));
         }
+    }
 
+    public async ValueTask DisposeAsync()
+    {
+        await StopClientAsync();
         await Server.StopAsync();
         await Server.DisposeAsync();
         Http.Dispose();
