@@ -42,7 +42,7 @@ public sealed class ChatTests
         await app.ExpectAsync("1. B | boris | third | 2");
 
         // Without the live connection, coming back to the front reloads the list.
-        await app.Host.InvokeAsync(() => app.Get<GalviTec.Client.Services.IRealtimeSessionService>().StopAsync().ContinueWith(_ => true));
+        await app.StopClientAsync();
         await vera.SendAsync(fromVera.Id, "fourth");
         await app.ExpectAsync("1. V | vera | fourth | 2", "background", "foreground");
 

@@ -127,7 +127,7 @@ public sealed class TestApp : IAsyncDisposable
         await SessionTests.Eventually(() => Get<GalviTec.Client.Services.SignalRService>().IsConnected);
     }
 
-    private async Task StopClientAsync()
+    public async Task StopClientAsync()
     {
         if (Host is not null)
         {
