@@ -139,12 +139,12 @@ public sealed class ClientHost
 
     private string Show()
     {
-        var text = new StringBuilder();
         if (dialogText is not null)
         {
             return dialogText;
         }
 
+        var text = new StringBuilder();
         var page = CurrentPage;
         text.AppendLine($"== {page?.Title}");
         if (Window.Page is Shell shell)

@@ -1,5 +1,5 @@
 using GalviTec.Client.Dtos;
-using static GalviTec.Client.Tests.SessionTests;
+using static GalviTec.Client.Tests.TestApp;
 
 namespace GalviTec.Client.Tests;
 
@@ -95,12 +95,11 @@ public sealed class ChatTests
 
         await app.ExpectAsync("1. hi | ", "type MessageEntry hi", "tap SendMessageButton");
         await app.ExpectAsync("Отправлено");
-        var chatId = (await boris.GetMessagesAsync(1))[0].ChatId;
-        var messageId = (await boris.GetMessagesAsync(chatId))[0].Id;
+        var message = (await boris.GetMessagesAsync(1))[0];
 
-        await boris.MarkAsync(chatId, messageId, read: false);
+        await boris.MarkAsync(message.ChatId, message.Id, read: false);
         await app.ExpectAsync("Доставлено");
-        await boris.MarkAsync(chatId, messageId, read: true);
+        await boris.MarkAsync(message.ChatId, message.Id, read: true);
         await app.ExpectAsync("Прочитано");
     }
 
@@ -112,7 +111,6 @@ public sealed class ChatTests
         var anna = await app.RegisterAsync("anna");
         var chat = await boris.OpenChatAsync(anna.Id);
         await app.SignInAsync("anna");
-        await Eventually(() => app.Get<GalviTec.Client.Services.SignalRService>().IsConnected);
 
         await boris.SendAsync(chat.Id, "one");
         await EventuallyStatus(boris, chat.Id, MessageDeliveryStatus.Delivered);

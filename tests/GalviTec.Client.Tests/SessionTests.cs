@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using GalviTec.Client.Dtos;
 using GalviTec.Client.Models;
 using GalviTec.Client.Services;
+using static GalviTec.Client.Tests.TestApp;
 
 namespace GalviTec.Client.Tests;
 
@@ -124,7 +125,6 @@ public sealed class SessionTests
         await using var app = await TestApp.StartAsync("--AccessTokenSeconds=1");
         await app.RegisterAsync("anna");
         await app.SignInAsync("anna");
-        await Eventually(() => app.Get<SignalRService>().IsConnected);
         var storage = app.Get<ITokenStorageService>();
         using (await app.Http.PostAsJsonAsync("api/auth/logout", new LogoutRequest((await storage.GetRefreshTokenAsync())!)))
         {
@@ -142,23 +142,12 @@ public sealed class SessionTests
         await using var app = await TestApp.StartAsync();
         await app.RegisterAsync("anna");
         await app.SignInAsync("anna");
-        await Eventually(() => app.Get<SignalRService>().IsConnected);
         var refreshToken = await app.Get<ITokenStorageService>().GetRefreshTokenAsync();
 
         await app.ExpectAsync("LoginButton", "tab ProfilePage", "tap LogoutButton");
 
         Assert.Equal(HttpStatusCode.Unauthorized, await RefreshStatusAsync(app, refreshToken!));
         await AssertSignedOutAsync(app);
-    }
-
-    internal static async Task Eventually(Func<bool> condition)
-    {
-        for (var attempt = 0; attempt < 300 && !condition(); attempt++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.True(condition());
     }
 
     private static async Task AssertSignedOutAsync(TestApp app)

@@ -124,7 +124,17 @@ public sealed class TestApp : IAsyncDisposable
     {
         await ExpectAsync("LoginButton");
         await ExpectAsync("ChatsCollection", $"type LoginUsernameEntry {username}", $"type LoginPasswordEntry {password}", "tap LoginButton");
-        await SessionTests.Eventually(() => Get<GalviTec.Client.Services.SignalRService>().IsConnected);
+        await Eventually(() => Get<GalviTec.Client.Services.SignalRService>().IsConnected);
+    }
+
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 300 && !condition(); attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(condition());
     }
 
     public async Task StopClientAsync()

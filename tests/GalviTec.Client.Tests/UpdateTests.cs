@@ -19,7 +19,7 @@ public sealed class UpdateTests
         Assert.Contains("Исправления", page);
 
         await app.RunAsync("tap InstallUpdateButton");
-        await SessionTests.Eventually(() => app.Output.ToString().Contains($"App Installer: {Link}"));
+        await TestApp.Eventually(() => app.Output.ToString().Contains($"App Installer: {Link}"));
     }
 
     [Fact]
