@@ -25,7 +25,11 @@ public sealed class FileSecureStorage : ISecureStorage
 
     public Task SetAsync(string key, string value)
     {
-        Change(values => values[key] = value);
+        Change(values =>
+        {
+            values[key] = value;
+            return true;
+        });
         return Task.CompletedTask;
     }
 
@@ -36,7 +40,11 @@ public sealed class FileSecureStorage : ISecureStorage
         return removed;
     }
 
-    public void RemoveAll() => Change(values => values.Clear());
+    public void RemoveAll() => Change(values =>
+    {
+        values.Clear();
+        return true;
+    });
 
     private Dictionary<string, string> Read()
     {
@@ -48,13 +56,18 @@ public sealed class FileSecureStorage : ISecureStorage
         }
     }
 
-    private void Change(Action<Dictionary<string, string>> change)
+    /// <summary>
+    /// Writes the file only when the change did something: removing an absent key writes nothing.
+    /// </summary>
+    private void Change(Func<Dictionary<string, string>, bool> change)
     {
         lock (gate)
         {
             var values = Read();
-            change(values);
-            File.WriteAllText(path, JsonSerializer.Serialize(values));
+            if (change(values))
+            {
+                File.WriteAllText(path, JsonSerializer.Serialize(values));
+            }
         }
     }
 }
