@@ -1,4 +1,5 @@
 using GalviTec.Client.Dtos;
+using GalviTec.Client.ViewModels;
 using static GalviTec.Client.Tests.TestApp;
 
 namespace GalviTec.Client.Tests;
@@ -14,6 +15,7 @@ public sealed class ChatTests
         await app.SignInAsync("anna");
 
         await app.ExpectAsync("1. B | boris | не в сети", "tab UsersPage");
+        await app.ReconnectAsync<UsersViewModel>(users => users.Users);
         await boris.ConnectAsync(app);
         await app.ExpectAsync("1. B | boris | в сети");
 
@@ -40,6 +42,7 @@ public sealed class ChatTests
 
         await boris.SendAsync(fromBoris.Id, "third");
         await app.ExpectAsync("1. B | boris | third | 2");
+        await app.ReconnectAsync<ChatsViewModel>(chats => chats.Chats);
 
         // Without the live connection, coming back to the front reloads the list.
         await app.StopClientAsync();
@@ -65,6 +68,7 @@ public sealed class ChatTests
         var page = await app.ExpectAsync("50. m55", "pick ChatsCollection 1");
         Assert.Contains("1. m6 ", page);
         Assert.Contains("Загрузить более ранние", page);
+        await app.ReconnectAsync<ChatPageViewModel>(chat => chat.Messages);
 
         page = await app.ExpectAsync("55. m55", "tap Загрузить более ранние");
         Assert.Contains("1. m1 ", page);

@@ -1,13 +1,19 @@
 extern alias server;
 
+using System.Collections.Concurrent;
+using System.Collections.Specialized;
 using System.Net.Http.Json;
 using GalviTec.Client.Configuration;
 using GalviTec.Client.Dtos;
 using GalviTec.Client.Host;
+using GalviTec.Client.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
 using ServerApp = server::GalviTec.Server.ServerApp;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +26,7 @@ namespace GalviTec.Client.Tests;
 /// </summary>
 public sealed class TestApp : IAsyncDisposable
 {
+    private readonly ConcurrentDictionary<HttpContext, bool> liveConnections = new();
     private int inviteCount;
 
     private TestApp(WebApplication server, string baseUrl)
@@ -46,9 +53,26 @@ public sealed class TestApp : IAsyncDisposable
     public static async Task<TestApp> StartServerAsync(params string[] settings)
     {
         var server = ServerApp.Build(["--urls", "http://127.0.0.1:0", .. settings]);
+        TestApp? app = null;
+        server.Use(async (context, next) =>
+        {
+            // The live connections are kept while they last, so that a test can cut them.
+            var isLive = context.Request.Path == "/hubs/chat" && app!.liveConnections.TryAdd(context, true);
+            try
+            {
+                await next(context);
+            }
+            finally
+            {
+                if (isLive)
+                {
+                    app!.liveConnections.TryRemove(context, out _);
+                }
+            }
+        });
         await server.StartAsync();
         var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new TestApp(server, address);
+        return app = new TestApp(server, address);
     }
 
     public static async Task<TestApp> StartAsync(params string[] settings)
@@ -135,6 +159,26 @@ public sealed class TestApp : IAsyncDisposable
         }
 
         Assert.True(condition());
+    }
+
+    /// <summary>
+    /// Cuts the live connections, as a lost network does, and waits until the shown page's list has
+    /// been reloaded after the app reconnected; a real screen takes every change of it only on the
+    /// main thread.
+    /// </summary>
+    public async Task ReconnectAsync<T>(Func<T, INotifyCollectionChanged> list)
+        where T : ViewModelBase
+    {
+        var viewModel = await Host.InvokeAsync(() => (T)((Shell)Host.Window.Page!).CurrentPage.BindingContext);
+        var changes = new ConcurrentQueue<(NotifyCollectionChangedAction Action, bool OnMainThread)>();
+        list(viewModel).CollectionChanged += (_, change) => changes.Enqueue((change.Action, MainThread.IsMainThread));
+        foreach (var connection in liveConnections.Keys)
+        {
+            connection.Abort();
+        }
+
+        await Eventually(() => changes.Any(change => change.Action == NotifyCollectionChangedAction.Reset) && !viewModel.IsBusy);
+        Assert.All(changes, change => Assert.True(change.OnMainThread));
     }
 
     public async Task StopClientAsync()

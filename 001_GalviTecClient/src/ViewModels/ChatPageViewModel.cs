@@ -214,7 +214,7 @@ public sealed partial class ChatPageViewModel : ViewModelBase
         if (typing.ChatId != ChatId || typing.UserId != otherUserId) return;
         MainThread.BeginInvokeOnMainThread(() => SetRemoteTyping(typing.IsTyping));
     }
-    private void OnReconnected(object? sender, EventArgs eventArgs) { if (isActive) LoadAsync(); }
+    private void OnReconnected(object? sender, EventArgs eventArgs) { if (isActive) MainThread.BeginInvokeOnMainThread(() => LoadAsync()); }
     /// <summary>
     /// Remote typing can no longer be trusted after a disconnect, and the local typing state is
     /// stopped too.

@@ -84,7 +84,7 @@ public sealed partial class ChatsViewModel : ViewModelBase
     /// <summary>
     /// Reloads after reconnect because updates pushed while disconnected were missed.
     /// </summary>
-    private void OnReconnected(object? sender, EventArgs eventArgs) { if (isActive) LoadAsync(); }
+    private void OnReconnected(object? sender, EventArgs eventArgs) { if (isActive) MainThread.BeginInvokeOnMainThread(() => LoadAsync()); }
     private void OnForegroundChanged(object? sender, bool isForeground) { if (isActive && isForeground) LoadAsync(); }
 
     private void UpsertChat(ChatResponse chat)

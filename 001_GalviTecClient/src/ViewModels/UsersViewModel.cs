@@ -157,7 +157,7 @@ public sealed partial class UsersViewModel : ViewModelBase
         {
             // Reloads after reconnect because presence changes during the outage were missed;
             // fire-and-forget, errors surface through ErrorMessage.
-            _ = LoadAsync();
+            MainThread.BeginInvokeOnMainThread(() => _ = LoadAsync());
         }
     }
 }
