@@ -130,7 +130,7 @@ public sealed class ClientHost
         }
     }
 
-    private Page? CurrentPage => Window.Page switch
+    public Page? CurrentPage => Window.Page switch
     {
         Shell shell => shell.CurrentPage,
         NavigationPage navigation => navigation.CurrentPage,

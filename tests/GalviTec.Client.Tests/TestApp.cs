@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Controls;
 using ServerApp = server::GalviTec.Server.ServerApp;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -169,7 +168,7 @@ public sealed class TestApp : IAsyncDisposable
     public async Task ReconnectAsync<T>(Func<T, INotifyCollectionChanged> list)
         where T : ViewModelBase
     {
-        var viewModel = await Host.InvokeAsync(() => (T)((Shell)Host.Window.Page!).CurrentPage.BindingContext);
+        var viewModel = await Host.InvokeAsync(() => (T)Host.CurrentPage!.BindingContext);
         var changes = new ConcurrentQueue<(NotifyCollectionChangedAction Action, bool OnMainThread)>();
         list(viewModel).CollectionChanged += (_, change) => changes.Enqueue((change.Action, MainThread.IsMainThread));
         foreach (var connection in liveConnections.Keys)
