@@ -11,7 +11,7 @@ public partial class App : Application
         // The elevated child process started by EnsureTrustedAsync arrives here; it exits with the
         // install result and never shows a window.
         if (e.Args.Length == 1 &&
-            string.Equals(e.Args[0], "--install-certificate", StringComparison.Ordinal))
+            string.Equals(e.Args[0], InstallerConstants.InstallCertificateArgument, StringComparison.Ordinal))
         {
             var exitCode = CertificateTrustService.InstallEmbeddedCertificateElevated();
             Shutdown(exitCode);
@@ -21,7 +21,7 @@ public partial class App : Application
         // Payload check mode: returns 0 for a valid bundled package, 30 otherwise, without showing
         // any UI.
         if (e.Args.Length == 1 &&
-            string.Equals(e.Args[0], "--verify-payload", StringComparison.Ordinal))
+            string.Equals(e.Args[0], InstallerConstants.VerifyPayloadArgument, StringComparison.Ordinal))
         {
             var exitCode = InstallerService.VerifyEmbeddedPayload();
             Shutdown(exitCode);

@@ -22,7 +22,7 @@ public sealed class CertificateTrustService
     public X509Certificate2 LoadEmbeddedCertificate()
     {
         using var resource = Assembly.GetExecutingAssembly()
-            .GetManifestResourceStream("GalviTec.Development.cer")
+            .GetManifestResourceStream(InstallerConstants.CertificateResourceName)
             ?? throw new InstallerException("Сертификат подписи GalviTec отсутствует или повреждён.");
 
         using var stream = new MemoryStream();
@@ -33,7 +33,7 @@ public sealed class CertificateTrustService
         // A certificate that carries a private key or has an unexpected subject is rejected, so
         // only the public signing certificate is trusted.
         if (certificate.HasPrivateKey ||
-            !string.Equals(certificate.Subject, "CN=GalviTec Development", StringComparison.Ordinal))
+            !string.Equals(certificate.Subject, InstallerConstants.Publisher, StringComparison.Ordinal))
         {
             certificate.Dispose();
             throw new InstallerException("Сертификат подписи GalviTec не прошёл проверку.");
@@ -80,7 +80,7 @@ public sealed class CertificateTrustService
             Verb = "runas",
             WorkingDirectory = AppContext.BaseDirectory
         };
-        startInfo.ArgumentList.Add("--install-certificate");
+        startInfo.ArgumentList.Add(InstallerConstants.InstallCertificateArgument);
 
         try
         {

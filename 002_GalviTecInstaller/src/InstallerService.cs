@@ -102,7 +102,7 @@ public sealed class InstallerService
         // Prefers the entry whose AUMID ends in "!App" and otherwise falls back to the first
         // entry.
         var entry = appList.FirstOrDefault(item =>
-                string.Equals(item.AppUserModelId.Split('!').LastOrDefault(), "App", StringComparison.Ordinal))
+                string.Equals(item.AppUserModelId.Split('!').LastOrDefault(), InstallerConstants.ApplicationId, StringComparison.Ordinal))
             ?? appList.FirstOrDefault();
 
         return entry is not null && await entry.LaunchAsync().AsTask();
@@ -121,7 +121,7 @@ public sealed class InstallerService
                 certificate,
                 requireInstallerVersion: true);
 
-            return package.Name == "com.galvitec.client"
+            return package.Name == InstallerConstants.PackageName
                 ? PayloadValidExitCode
                 : PayloadInvalidExitCode;
         }
@@ -137,8 +137,8 @@ public sealed class InstallerService
         // bundled certificate.
         var packages = _packageManager.FindPackagesForUser(
             string.Empty,
-            "com.galvitec.client",
-            "CN=GalviTec Development");
+            InstallerConstants.PackageName,
+            InstallerConstants.Publisher);
 
         return packages
             .OrderByDescending(package => ToVersion(package.Id.Version))
@@ -149,7 +149,7 @@ public sealed class InstallerService
     {
         // Build 17763 corresponds to Windows 10 version 1809. Only 64-bit processes on a 64-bit OS
         // are allowed.
-        if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0) ||
+        if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, InstallerConstants.MinimumWindowsBuild, 0) ||
             !Environment.Is64BitOperatingSystem ||
             RuntimeInformation.ProcessArchitecture != Architecture.X64)
         {
